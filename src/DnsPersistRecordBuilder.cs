@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Certify.Models.Config;
-using Certify.Models.Providers;
 
 namespace Certify.Models.Shared.Validation
 {
